@@ -1,0 +1,145 @@
+using System.IO;
+using System.Net.Http;
+using System.Security.Cryptography;
+using System.Text;
+using System.Text.Json;
+
+namespace ProjectPioneer.Launcher;
+
+/// <summary>
+/// The launcher's own signed release document names the newest setup installer and its hash.
+/// </summary>
+public sealed class LauncherReleaseFeed
+{
+    public const string WindowsPlatform = "windows-x64";
+    public const string MacPlatform = "macos-arm64";
+    private const int MaxEnvelopeBytes = 64 * 1024;
+    private const long MaxSetupBytes = 1024L * 1024 * 1024;
+    private readonly RSA _verifier;
+    private readonly HttpClient _http;
+
+    public LauncherReleaseFeed(RSA verifier, HttpClient http)
+    {
+        _verifier = verifier;
+        _http = http;
+    }
+
+    public static LauncherReleaseFeed CreateEmbedded(HttpClient http)
+    {
+        var verifier = RSA.Create();
+        using var stream = typeof(LauncherReleaseFeed).Assembly.GetManifestResourceStream(
+            "ProjectPioneer.Launcher.launcher-feed-signing-public.pem")
+            ?? throw new InvalidOperationException("The launcher feed verification key is missing.");
+        using var reader = new StreamReader(stream, Encoding.UTF8);
+        verifier.ImportFromPem(reader.ReadToEnd());
+        return new LauncherReleaseFeed(verifier, http);
+    }
+
+    public async Task<LauncherRelease> FetchAsync(string launcherFeedUrl, string platform, CancellationToken cancellationToken)
+    {
+        var baseUri = PatchUpdater.CreateFeedUri(launcherFeedUrl);
+        // The envelope is read with a 64 KiB cap so an oversized response is rejected before
+        // parsing.
+        var envelopeBytes = await PatchUpdater.DownloadBoundedAsync(_http, new Uri(baseUri, platform + ".json"),
+            MaxEnvelopeBytes, cancellationToken);
+        var envelope = JsonSerializer.Deserialize<SignedManifestEnvelope>(envelopeBytes, JsonOptions)
+            ?? throw new InvalidDataException("The launcher release envelope is empty.");
+        var manifestBytes = PatchUpdater.DecodeBase64(envelope.Manifest, MaxEnvelopeBytes, "launcher release");
+        var signature = PatchUpdater.DecodeBase64(envelope.Signature, 2048, "signature");
+        // The signature covers the decoded manifest bytes, so those exact bytes, not a
+        // re-serialized object, are what get parsed next.
+        if (!_verifier.VerifyData(manifestBytes, signature, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1))
+        {
+            throw new InvalidDataException("The launcher release signature is invalid.");
+        }
+        var release = JsonSerializer.Deserialize<LauncherRelease>(manifestBytes, JsonOptions)
+            ?? throw new InvalidDataException("The launcher release is empty.");
+        // Validation runs only after the signature holds, and also rejects a correctly signed
+        // notice for another platform.
+        Validate(release, platform);
+        return release;
+    }
+
+    public async Task<string> DownloadSetupAsync(string launcherFeedUrl, LauncherRelease release, string directory,
+        Action<long> reportBytes, CancellationToken cancellationToken)
+    {
+        var baseUri = PatchUpdater.CreateFeedUri(launcherFeedUrl);
+        Directory.CreateDirectory(directory);
+        var destination = Path.Combine(directory, release.Setup.Name);
+        // A unique side name keeps a partial or concurrent download from ever appearing under the
+        // final setup name.
+        var temporary = destination + ".downloading-" + Guid.NewGuid().ToString("N");
+        try
+        {
+            // CreateNew fails instead of reusing a file that already exists at the temporary name.
+            await using (var output = new FileStream(temporary, FileMode.CreateNew, FileAccess.Write,
+                FileShare.None, 128 * 1024, useAsync: true))
+            {
+                // The output stream is closed before the move; size and hash are passed in so the
+                // download call can check them.
+                await PatchUpdater.DownloadFileAsync(_http, new Uri(baseUri, release.Setup.Name), output, release.Setup.Size,
+                    release.Setup.Sha256, release.Setup.Name, reportBytes, cancellationToken);
+            }
+            File.Move(temporary, destination, overwrite: true);
+            return destination;
+        }
+        finally
+        {
+            // After a successful move the temporary file is gone; otherwise cleanup is best effort
+            // and never hides the original exception.
+            if (File.Exists(temporary))
+            {
+                try
+                {
+                    File.Delete(temporary);
+                }
+                catch (IOException)
+                {
+                }
+                catch (UnauthorizedAccessException)
+                {
+                }
+            }
+        }
+    }
+
+    public static bool IsNewer(LauncherRelease release, Version current) =>
+        Version.TryParse(release.Version, out var candidate) && Normalize(candidate) > Normalize(current);
+
+    private static Version Normalize(Version version) => new(version.Major, Math.Max(version.Minor, 0),
+        Math.Max(version.Build, 0), Math.Max(version.Revision, 0));
+
+    private static readonly string[] SetupExtensions = [".exe", ".dmg", ".zip"];
+    private static readonly JsonSerializerOptions JsonOptions = new() { PropertyNameCaseInsensitive = true };
+
+    internal static void Validate(LauncherRelease release, string platform)
+    {
+        // An unknown schema version is rejected rather than read with possibly different meaning.
+        if (release.SchemaVersion != 1 || !string.Equals(release.Platform, platform, StringComparison.Ordinal) ||
+            !Version.TryParse(release.Version, out _) || release.Setup is null)
+        {
+            throw new InvalidDataException("The launcher release is missing required data or belongs to another platform.");
+        }
+        var setup = release.Setup;
+        // The name becomes a file path in the download directory, so separators, drive colons,
+        // control characters and leading dots are refused to keep it there.
+        if (string.IsNullOrWhiteSpace(setup.Name) || setup.Name.Length > 128 ||
+            setup.Name.Any(c => c is '/' or '\\' or ':' || char.IsControl(c)) ||
+            setup.Name.StartsWith('.') || !SetupExtensions.Any(extension =>
+                setup.Name.EndsWith(extension, StringComparison.OrdinalIgnoreCase)))
+        {
+            throw new InvalidDataException("The launcher release names an invalid installer file.");
+        }
+        // The size is capped at 1 GiB, and the hash must be exactly 64 hex characters, the text
+        // length of a SHA-256 digest.
+        if (setup.Size <= 0 || setup.Size > MaxSetupBytes || setup.Sha256 is not { Length: 64 } ||
+            !setup.Sha256.All(Uri.IsHexDigit))
+        {
+            throw new InvalidDataException("The launcher release has an invalid installer size or hash.");
+        }
+        if (release.PublishedAt is { Length: > 64 } || release.Notes is { Length: > 2000 })
+        {
+            throw new InvalidDataException("The launcher release notes are too long.");
+        }
+    }
+}
