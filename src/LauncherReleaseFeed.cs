@@ -24,34 +24,16 @@ public sealed class LauncherReleaseFeed
         _http = http;
     }
 
-    public static LauncherReleaseFeed CreateEmbedded(HttpClient http)
-    {
-        var verifier = RSA.Create();
-        using var stream = typeof(LauncherReleaseFeed).Assembly.GetManifestResourceStream(
-            "ProjectPioneer.Launcher.launcher-feed-signing-public.pem")
-            ?? throw new InvalidOperationException("The launcher feed verification key is missing.");
-        using var reader = new StreamReader(stream, Encoding.UTF8);
-        verifier.ImportFromPem(reader.ReadToEnd());
-        return new LauncherReleaseFeed(verifier, http);
-    }
+    public static LauncherReleaseFeed CreateEmbedded(HttpClient http) => new(PatchUpdater.LoadEmbeddedKey(
+        "ProjectPioneer.Launcher.launcher-feed-signing-public.pem", "launcher feed"), http);
 
     public async Task<LauncherRelease> FetchAsync(string launcherFeedUrl, string platform, CancellationToken cancellationToken)
     {
         var baseUri = PatchUpdater.CreateFeedUri(launcherFeedUrl);
         // The envelope is read with a 64 KiB cap so an oversized response is rejected before
         // parsing.
-        var envelopeBytes = await PatchUpdater.DownloadBoundedAsync(_http, new Uri(baseUri, platform + ".json"),
-            MaxEnvelopeBytes, cancellationToken);
-        var envelope = JsonSerializer.Deserialize<SignedManifestEnvelope>(envelopeBytes, JsonOptions)
-            ?? throw new InvalidDataException("The launcher release envelope is empty.");
-        var manifestBytes = PatchUpdater.DecodeBase64(envelope.Manifest, MaxEnvelopeBytes, "launcher release");
-        var signature = PatchUpdater.DecodeBase64(envelope.Signature, 2048, "signature");
-        // The signature covers the decoded manifest bytes, so those exact bytes, not a
-        // re-serialized object, are what get parsed next.
-        if (!_verifier.VerifyData(manifestBytes, signature, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1))
-        {
-            throw new InvalidDataException("The launcher release signature is invalid.");
-        }
+        var manifestBytes = await PatchUpdater.ReadSignedAsync(_http, _verifier, new Uri(baseUri, platform + ".json"),
+            MaxEnvelopeBytes, "launcher release", cancellationToken);
         var release = JsonSerializer.Deserialize<LauncherRelease>(manifestBytes, JsonOptions)
             ?? throw new InvalidDataException("The launcher release is empty.");
         // Validation runs only after the signature holds, and also rejects a correctly signed
@@ -66,41 +48,9 @@ public sealed class LauncherReleaseFeed
         var baseUri = PatchUpdater.CreateFeedUri(launcherFeedUrl);
         Directory.CreateDirectory(directory);
         var destination = Path.Combine(directory, release.Setup.Name);
-        // A unique side name keeps a partial or concurrent download from ever appearing under the
-        // final setup name.
-        var temporary = destination + ".downloading-" + Guid.NewGuid().ToString("N");
-        try
-        {
-            // CreateNew fails instead of reusing a file that already exists at the temporary name.
-            await using (var output = new FileStream(temporary, FileMode.CreateNew, FileAccess.Write,
-                FileShare.None, 128 * 1024, useAsync: true))
-            {
-                // The output stream is closed before the move; size and hash are passed in so the
-                // download call can check them.
-                await PatchUpdater.DownloadFileAsync(_http, new Uri(baseUri, release.Setup.Name), output, release.Setup.Size,
-                    release.Setup.Sha256, release.Setup.Name, reportBytes, cancellationToken);
-            }
-            File.Move(temporary, destination, overwrite: true);
-            return destination;
-        }
-        finally
-        {
-            // After a successful move the temporary file is gone; otherwise cleanup is best effort
-            // and never hides the original exception.
-            if (File.Exists(temporary))
-            {
-                try
-                {
-                    File.Delete(temporary);
-                }
-                catch (IOException)
-                {
-                }
-                catch (UnauthorizedAccessException)
-                {
-                }
-            }
-        }
+        await PatchUpdater.DownloadToFileAsync(_http, new Uri(baseUri, release.Setup.Name), destination, release.Setup.Size,
+            release.Setup.Sha256, release.Setup.Name, reportBytes, cancellationToken);
+        return destination;
     }
 
     public static bool IsNewer(LauncherRelease release, Version current) =>
