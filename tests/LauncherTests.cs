@@ -101,9 +101,12 @@ public sealed class LauncherTests : IDisposable
     [Fact]
     public async Task PilotManifestLeavingTheFolderOrForAnotherChannelIsRefused()
     {
-        Sign(Directory.CreateDirectory(Path.Combine(_feed, "pilot")).FullName + "/stable.json", Encoding.UTF8.GetBytes(
-            $$"""{"schemaVersion":1,"channel":"stable","version":"1.0.0","files":[{"path":"../evil.exe","size":4,"sha256":"{{new string('0', 64)}}"}]}"""));
-        File.Copy(Path.Combine(_feed, "pilot", "stable.json"), Path.Combine(_feed, "pilot", "beta.json"));
+        var feed = Directory.CreateDirectory(Path.Combine(_feed, "pilot")).FullName;
+        foreach (var (name, path) in new[] { ("stable.json", "../evil.exe"), ("beta.json", "evil.exe") })
+        {
+            Sign(Path.Combine(feed, name), Encoding.UTF8.GetBytes(
+                $$"""{"schemaVersion":1,"channel":"stable","version":"1.0.0","files":[{"path":"{{path}}","size":4,"sha256":"{{new string('0', 64)}}"}]}"""));
+        }
         var updater = PatchUpdater.CreateEmbedded(_http);
         var install = Path.Combine(_root, "install", "game");
         await Assert.ThrowsAsync<InvalidDataException>(() => updater.UpdateAsync(PilotFeed, "stable", install, null, default));
