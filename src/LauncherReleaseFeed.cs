@@ -1,7 +1,6 @@
 using System.IO;
 using System.Net.Http;
 using System.Security.Cryptography;
-using System.Text;
 using System.Text.Json;
 
 namespace ProjectPioneer.Launcher;
