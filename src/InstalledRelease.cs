@@ -5,7 +5,7 @@ using System.Text.Json.Serialization;
 namespace ProjectPioneer.Launcher;
 
 /// <summary>
-/// Launcher-owned proof that a recorded directory holds a verified pilot of one branch.
+/// Launcher-owned proof that a recorded directory holds a verified pilot of one channel.
 /// </summary>
 public sealed record InstalledRelease(
     [property: JsonPropertyName("channel")] string Channel,

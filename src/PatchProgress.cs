@@ -1,7 +1,7 @@
 namespace ProjectPioneer.Launcher;
 
 /// <summary>
-/// Percent's range (0–1 or 0–100) is not fixed by this record.
+/// Progress of one update run; Percent runs from 0 to 100.
 /// </summary>
 public sealed record PatchProgress(string Stage, double Percent, string Detail);
 /// <summary>
